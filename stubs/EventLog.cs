@@ -14,14 +14,13 @@ namespace System.Diagnostics.Eventing.Reader
 
     public class EventLogQuery
     {
+        internal readonly string LogName, Query;
+
         public EventLogQuery(string path, PathType pathType, string query)
         {
             LogName = path;
             Query = query;
         }
-
-        internal string LogName { get; }
-        internal string Query { get; }
     }
 
     /// <summary>
@@ -40,8 +39,7 @@ namespace System.Diagnostics.Eventing.Reader
             }
 
             string provider = Regex.Match(eventQuery.Query, @"Provider\[@Name = '([^']*)'\]").Groups[1].Value;
-            DateTime after = ParseTime(Regex.Match(eventQuery.Query, @"@SystemTime >= '([^']*)'").Groups[1].Value);
-            DateTime before = ParseTime(Regex.Match(eventQuery.Query, @"@SystemTime <= '([^']*)'").Groups[1].Value);
+            DateTime after = QueryTime(eventQuery, ">="), before = QueryTime(eventQuery, "<=");
             foreach (XElement eventElement in XElement.Load(file).Elements())
             {
                 XNamespace ns = eventElement.Name.Namespace;
@@ -49,40 +47,28 @@ namespace System.Diagnostics.Eventing.Reader
                 DateTime created = ParseTime((string)system.Element(ns + "TimeCreated").Attribute("SystemTime"));
                 if ((string)system.Element(ns + "Provider").Attribute("Name") == provider && created >= after && created <= before)
                 {
-                    records.Enqueue(new EventRecord(eventElement.Elements(ns + "EventData").Elements(ns + "Data").Select(data => new EventProperty(data.Value)).ToList()));
+                    records.Enqueue(new EventRecord { Properties = eventElement.Elements(ns + "EventData").Elements(ns + "Data").Select(data => new EventProperty { Value = data.Value }).ToList() });
                 }
             }
         }
 
         /// <returns>The next event, null after the last.</returns>
-        public EventRecord ReadEvent()
-        {
-            return records.Count > 0 ? records.Dequeue() : null;
-        }
+        public EventRecord ReadEvent() => records.Count > 0 ? records.Dequeue() : null;
 
-        private static DateTime ParseTime(string time)
-        {
-            return DateTime.Parse(time, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
-        }
+        private static DateTime QueryTime(EventLogQuery eventQuery, string comparison) =>
+            ParseTime(Regex.Match(eventQuery.Query, "@SystemTime " + comparison + " '([^']*)'").Groups[1].Value);
+
+        private static DateTime ParseTime(string time) =>
+            DateTime.Parse(time, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
     }
 
     public class EventRecord
     {
-        internal EventRecord(IList<EventProperty> properties)
-        {
-            Properties = properties;
-        }
-
-        public IList<EventProperty> Properties { get; }
+        public IList<EventProperty> Properties { get; internal init; }
     }
 
     public class EventProperty
     {
-        internal EventProperty(object value)
-        {
-            Value = value;
-        }
-
-        public object Value { get; }
+        public object Value { get; internal init; }
     }
 }
