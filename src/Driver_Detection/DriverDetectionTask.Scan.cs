@@ -12,7 +12,7 @@ namespace DriverDetection
         /// Scans the device information with the IDUU scanner, which writes the scan result file to the IDUU data folder.
         /// </summary>
         /// <param name="options">The options.</param>
-        protected void ScanDeviceInfomation(AnalyzerTaskExecutionOptions options)
+        protected void ScanDeviceInformation(AnalyzerTaskExecutionOptions options)
         {
             try
             {

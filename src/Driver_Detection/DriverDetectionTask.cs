@@ -75,7 +75,7 @@ namespace DriverDetection
             if (PerformScanDeviceInformation(options))
             {
                 // scan the device information
-                ScanDeviceInfomation(options);
+                ScanDeviceInformation(options);
             }
             else
             {
